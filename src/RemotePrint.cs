@@ -353,8 +353,6 @@ namespace RemotePrintWCFService
                             RemoveAppFromDataStructures(appID);
                             return ABNORMAL_TERMINATION_MESSAGE;
                         }
-
-                        return null;
                     }
                     else
                     {
@@ -363,7 +361,6 @@ namespace RemotePrintWCFService
                         return result;
                     }
                 }
-                else
                 {
                     if (_appIDToDataDictionary.ContainsKey(appID) && (_appIDToDataDictionary[appID]._terminate > 0))
                     {
