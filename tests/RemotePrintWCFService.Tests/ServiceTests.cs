@@ -53,7 +53,7 @@ namespace RemotePrintWCFService.Tests
             Assert.True(this._service.IsPrinterValid("rp-network-http"));
             Assert.False(this._service.IsPrinterValid("rp-local-file"));
         }
-    
+
         /// <summary>
         /// Two runs of the stand-in each report their own macro, then end with a termination message, then are forgotten;
         /// a status from a process that no Execute started is queued for neither
