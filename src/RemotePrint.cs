@@ -156,7 +156,7 @@ namespace RemotePrintWCFService
                 value = string.Empty;
             }
 
-            if (!alwaysQuote && (value.Length == 0 || value.IndexOfAny(new char[] { ' ', '\t', '"' }) < 0))
+            if (!alwaysQuote && value.Length > 0 && value.IndexOfAny(new char[] { ' ', '\t', '"' }) < 0)
             {
                 return value;
             }
@@ -298,6 +298,8 @@ namespace RemotePrintWCFService
                         {
                             _processToAppIDDictionary.Remove(gp);
                         }
+
+                        gp.Dispose();
                     }
 
                     if (_appIDToDataDictionary[appID]._mutex != System.IntPtr.Zero)
@@ -464,6 +466,11 @@ namespace RemotePrintWCFService
                         mutexName = "TSKILL" + pid.ToString("x") + ".SEM";
 
                         mutexPointer = CreateMutex(System.IntPtr.Zero, false, mutexName);
+                        if (_appIDToDataDictionary[appID]._mutex != System.IntPtr.Zero)
+                        {
+                            CloseHandle(_appIDToDataDictionary[appID]._mutex);
+                        }
+
                         _appIDToDataDictionary[appID]._mutex = mutexPointer;
                     }
                     catch (Exception)
@@ -506,7 +513,7 @@ namespace RemotePrintWCFService
                 Directory.GetAccessControl(Path.GetDirectoryName(path));
                 return true;
             }
-            catch (UnauthorizedAccessException)
+            catch (Exception ex) when (ex is UnauthorizedAccessException || ex is DirectoryNotFoundException || ex is ArgumentException)
             {
                 return false;
             }

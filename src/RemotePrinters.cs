@@ -116,9 +116,10 @@ namespace RemotePrintWCFService
                     // Write to file
                     string filePath = Path.Combine(directoryPath, this._persistedFileName);
                     XmlSerializer serializer = new XmlSerializer(typeof(RPInstalledPrinters)); 
-                    TextWriter writer = new StreamWriter(filePath); 
-                    serializer.Serialize(writer, printers); 
-                    writer.Close(); 
+                    using (TextWriter writer = new StreamWriter(filePath))
+                    {
+                        serializer.Serialize(writer, printers);
+                    }
                 }
             }
             catch (Exception ex)
@@ -152,12 +153,13 @@ namespace RemotePrintWCFService
                         {
                             // Read from file
                             XmlSerializer serializer = new XmlSerializer(typeof(RPInstalledPrinters));
-                            FileStream myFileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
-                            XmlReaderSettings settings = new XmlReaderSettings();
-                            settings.DtdProcessing = DtdProcessing.Prohibit;
-                            settings.XmlResolver = null;
-                            result = (RPInstalledPrinters)serializer.Deserialize(XmlReader.Create(myFileStream, settings));
-                            myFileStream.Close();
+                            using (FileStream myFileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
+                            {
+                                XmlReaderSettings settings = new XmlReaderSettings();
+                                settings.DtdProcessing = DtdProcessing.Prohibit;
+                                settings.XmlResolver = null;
+                                result = (RPInstalledPrinters)serializer.Deserialize(XmlReader.Create(myFileStream, settings));
+                            }
                         }
                     }
                 }

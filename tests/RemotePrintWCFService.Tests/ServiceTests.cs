@@ -75,6 +75,19 @@ namespace RemotePrintWCFService.Tests
         }
 
         /// <summary>
+        /// An empty user ID reaches the application as its own argument, ahead of the password
+        /// </summary>
+        [Fact]
+        public void ExecutePassesAnEmptyUserIDInItsPlace()
+        {
+            string app = Script("printf '%s\\n' \"$@\" > args");
+            string appID = this._service.Execute(app, Path.GetDirectoryName(app), "Daily Report.mac", string.Empty, "secret");
+
+            Assert.Equal(TerminationMessage("ABNORMAL_TERMINATION_MESSAGE"), this.PollStatus(appID));
+            Assert.Equal(new[] { "remote", "Daily Report.mac", string.Empty, "secret" }, File.ReadAllLines(Path.Combine(Path.GetDirectoryName(app), "args")));
+        }
+
+        /// <summary>
         /// An application that is not a file is looked up in the shared, then the system directory that the registry names;
         /// one found in neither, or not there at all, fails
         /// </summary>
@@ -108,12 +121,8 @@ namespace RemotePrintWCFService.Tests
         [Fact]
         public void TerminateKillsTheApplicationOnTheEleventhPoll()
         {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(folder);
-            string app = Path.Combine(folder, "sleeper");
-            File.WriteAllText(app, "#!/bin/sh\necho $$ > pid\nexec sleep 60\n");
-            Process.Start("chmod", "755 " + app).WaitForExit();
-
+            string app = Script("echo $$ > pid\nexec sleep 60");
+            string folder = Path.GetDirectoryName(app);
             string pidFile = Path.Combine(folder, "pid");
             string appID = this._service.Execute(app, folder, "Daily Report.mac", "user", "secret");
             for (int wait = 0; wait < 100 && (!File.Exists(pidFile) || new FileInfo(pidFile).Length == 0); wait++)
@@ -131,6 +140,21 @@ namespace RemotePrintWCFService.Tests
             Assert.Equal(TerminationMessage("NORMAL_TERMINATION_MESSAGE"), this._service.GetStatus(appID));
             Thread.Sleep(1000);
             Assert.False(Directory.Exists("/proc/" + pid));
+        }
+
+        /// <summary>
+        /// Writes a shell script as an application in a folder of its own
+        /// </summary>
+        /// <param name="body">the script's commands</param>
+        /// <returns>the script's path</returns>
+        private static string Script(string body)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            string app = Path.Combine(folder, "app");
+            File.WriteAllText(app, "#!/bin/sh\n" + body + "\n");
+            Process.Start("chmod", "755 " + app).WaitForExit();
+            return app;
         }
 
         /// <summary>
