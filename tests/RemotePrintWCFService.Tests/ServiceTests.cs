@@ -81,10 +81,11 @@ namespace RemotePrintWCFService.Tests
         public void ExecutePassesAnEmptyUserIDInItsPlace()
         {
             string app = Script("printf '%s\\n' \"$@\" > args");
-            string appID = this._service.Execute(app, Path.GetDirectoryName(app), "Daily Report.mac", string.Empty, "secret");
+            string folder = Path.GetDirectoryName(app);
+            string appID = this._service.Execute(app, folder, "Daily Report.mac", string.Empty, "secret");
 
             Assert.Equal(TerminationMessage("ABNORMAL_TERMINATION_MESSAGE"), this.PollStatus(appID));
-            Assert.Equal(new[] { "remote", "Daily Report.mac", string.Empty, "secret" }, File.ReadAllLines(Path.Combine(Path.GetDirectoryName(app), "args")));
+            Assert.Equal(new[] { "remote", "Daily Report.mac", string.Empty, "secret" }, File.ReadAllLines(Path.Combine(folder, "args")));
         }
 
         /// <summary>
