@@ -363,28 +363,27 @@ namespace RemotePrintWCFService
                         return result;
                     }
                 }
-                {
-                    if (_appIDToDataDictionary.ContainsKey(appID) && (_appIDToDataDictionary[appID]._terminate > 0))
-                    {
-                        // If we have been ordered to terminate, we need to do so.  We allow several calls before we do that.  If Remote Print
-                        // Plugin has processed everything up to termination, it will not block, and terminates normally.  If it has something
-                        // queued up to do, it will block, in which case we need to kill it to clean up after it.
-                        if (_appIDToDataDictionary[appID]._terminate > 10)
-                        {
-                            try
-                            {
-                                _appIDToDataDictionary[appID]._process.Kill();
-                            }
-                            catch (Exception)
-                            {
-                            }
 
-                            RemoveAppFromDataStructures(appID);
-                            return NORMAL_TERMINATION_MESSAGE;
+                if (_appIDToDataDictionary.ContainsKey(appID) && (_appIDToDataDictionary[appID]._terminate > 0))
+                {
+                    // If we have been ordered to terminate, we need to do so.  We allow several calls before we do that.  If Remote Print
+                    // Plugin has processed everything up to termination, it will not block, and terminates normally.  If it has something
+                    // queued up to do, it will block, in which case we need to kill it to clean up after it.
+                    if (_appIDToDataDictionary[appID]._terminate > 10)
+                    {
+                        try
+                        {
+                            _appIDToDataDictionary[appID]._process.Kill();
+                        }
+                        catch (Exception)
+                        {
                         }
 
-                        _appIDToDataDictionary[appID]._terminate++;
+                        RemoveAppFromDataStructures(appID);
+                        return NORMAL_TERMINATION_MESSAGE;
                     }
+
+                    _appIDToDataDictionary[appID]._terminate++;
                 }
             }
             finally
