@@ -193,7 +193,7 @@ namespace RemotePrintWCFService
         public string Execute(string app, string workingDirectory, string macro, string userID, string password)
         {
             string applicationID;
-            Process gp;
+            Process process;
             bool mutexControl = false;
             string appPath = app;
 
@@ -220,15 +220,15 @@ namespace RemotePrintWCFService
             Guid myGuid = Guid.NewGuid();
             applicationID = myGuid.ToString();
 
-            gp = new Process();
-            gp.StartInfo.FileName = appPath;
-            gp.StartInfo.Arguments = " remote " + QuoteArgument(macro, true) + " " + QuoteArgument(userID, false) + " " + QuoteArgument(password, false);
-            gp.StartInfo.WorkingDirectory = workingDirectory;
-            gp.StartInfo.UseShellExecute = false;
+            process = new Process();
+            process.StartInfo.FileName = appPath;
+            process.StartInfo.Arguments = " remote " + QuoteArgument(macro, true) + " " + QuoteArgument(userID, false) + " " + QuoteArgument(password, false);
+            process.StartInfo.WorkingDirectory = workingDirectory;
+            process.StartInfo.UseShellExecute = false;
 
             try
             {
-                gp.Start();
+                process.Start();
             }
             catch (Exception ex)
             {
@@ -238,25 +238,25 @@ namespace RemotePrintWCFService
             try
             {
                 Monitor.Enter(_appIDToDataDictionary, ref mutexControl);
-                _appIDToDataDictionary.Add(applicationID, new RemotePrintProcessData(new List<byte[]>(), gp, System.IntPtr.Zero));
+                _appIDToDataDictionary.Add(applicationID, new RemotePrintProcessData(new List<byte[]>(), process, System.IntPtr.Zero));
 
-                if (_processToAppIDDictionary.ContainsKey(gp))
+                if (_processToAppIDDictionary.ContainsKey(process))
                 {
-                    _appIDToDataDictionary[_processToAppIDDictionary[gp]]._process = null;
-                    _processToAppIDDictionary[gp] = applicationID;
+                    _appIDToDataDictionary[_processToAppIDDictionary[process]]._process = null;
+                    _processToAppIDDictionary[process] = applicationID;
                 }
                 else
                 {
-                    _processToAppIDDictionary.Add(gp, applicationID);
+                    _processToAppIDDictionary.Add(process, applicationID);
                 }
 
-                if (_pidToProcess.ContainsKey(gp.Id))
+                if (_pidToProcess.ContainsKey(process.Id))
                 {
-                    _pidToProcess[gp.Id] = gp;
+                    _pidToProcess[process.Id] = process;
                 }
                 else
                 {
-                    _pidToProcess.Add(gp.Id, gp);
+                    _pidToProcess.Add(process.Id, process);
                 }
             }
             finally
@@ -276,7 +276,7 @@ namespace RemotePrintWCFService
         /// <param name="appID">application identifier</param>
         private void RemoveAppFromDataStructures(string appID)
         {
-            Process gp;
+            Process process;
             bool mutexControl = false;
 
             try
@@ -285,21 +285,21 @@ namespace RemotePrintWCFService
 
                 if (_appIDToDataDictionary.ContainsKey(appID))
                 {
-                    gp = _appIDToDataDictionary[appID]._process;
+                    process = _appIDToDataDictionary[appID]._process;
 
-                    if (_pidToProcess.ContainsKey(gp.Id) && (_pidToProcess[gp.Id] == gp))
+                    if (_pidToProcess.ContainsKey(process.Id) && (_pidToProcess[process.Id] == process))
                     {
-                        _pidToProcess.Remove(gp.Id);
+                        _pidToProcess.Remove(process.Id);
                     }
 
-                    if (gp != null)
+                    if (process != null)
                     {
-                        if (_processToAppIDDictionary.ContainsKey(gp))
+                        if (_processToAppIDDictionary.ContainsKey(process))
                         {
-                            _processToAppIDDictionary.Remove(gp);
+                            _processToAppIDDictionary.Remove(process);
                         }
 
-                        gp.Dispose();
+                        process.Dispose();
                     }
 
                     if (_appIDToDataDictionary[appID]._mutex != System.IntPtr.Zero)
@@ -406,7 +406,7 @@ namespace RemotePrintWCFService
         /// <param name="status">Status update</param>
         public void UpdateStatus(int PID, byte[] status)
         {
-            Process gp;
+            Process process;
             string appID;
             bool mutexControl = false;
 
@@ -416,11 +416,11 @@ namespace RemotePrintWCFService
 
                 if (_pidToProcess.ContainsKey(PID))
                 {
-                    gp = _pidToProcess[PID];
+                    process = _pidToProcess[PID];
 
-                    if (_processToAppIDDictionary.ContainsKey(gp))
+                    if (_processToAppIDDictionary.ContainsKey(process))
                     {
-                        appID = _processToAppIDDictionary[gp];
+                        appID = _processToAppIDDictionary[process];
                         if (_appIDToDataDictionary.ContainsKey(appID))
                         {
                             _appIDToDataDictionary[appID]._status.Add(status);
