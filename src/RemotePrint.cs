@@ -217,8 +217,7 @@ namespace RemotePrintWCFService
                 }
             }
 
-            Guid myGuid = Guid.NewGuid();
-            applicationID = myGuid.ToString();
+            applicationID = Guid.NewGuid().ToString();
 
             process = new Process();
             process.StartInfo.FileName = appPath;
